@@ -81,7 +81,7 @@ namespace hwptools2
             {
                 var name = Path.GetFileName(file);
                 var s = storage.AddStream(name);
-                FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                 byte[] buf = new byte[1024];
                 int size = fs.Read(buf);
                 int sum = 0;

@@ -59,6 +59,7 @@ namespace hwptools2.Tests
             File.WriteAllBytes(Path.Combine(input, "empty.txt"), new byte[0]);
 
             Assert.Equal(0, Run("--model", "pack", "--input", input, "--output", PathOf("doc.hwp")));
+            File.Open(Path.Combine(input, "sub", "big.bin"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Directory.CreateDirectory(PathOf("out"));
             Assert.Equal(0, Run("--model", "unpack", "--input", PathOf("doc.hwp"), "--output", PathOf("out")));
 
