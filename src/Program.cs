@@ -84,14 +84,12 @@ namespace hwptools2
                 using FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                 byte[] buf = new byte[1024];
                 int size = fs.Read(buf);
-                int sum = 0;
                 while (size > 0)
                 {
                     // Appends only the bytes actually read; the last read is usually shorter than
                     // the 1024-byte buffer. An empty file adds an empty stream.
                     byte[] tmp = new byte[size];
                     Array.Copy(buf, tmp, size);
-                    sum += size;
                     s.Append(tmp);
                     size = fs.Read(buf);
                 }
@@ -180,7 +178,6 @@ namespace hwptools2
 
         static int Main(string[] args)
         {
-            byte[] buff = new byte[1000];
             int ret = 0;
             
             var arguments = Program.ParseArgs(args);
